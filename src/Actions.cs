@@ -142,7 +142,7 @@ public static partial class Actions
     /// 電源を切る・再起動する。その前に、設定どおり Office の書類を保存し、バックアップする。
     /// このPCの電源を入れる予約が残っていれば、切らずに休ませる（休んだ状態からしか起こせない）。
     /// </summary>
-    public static void Execute(ActionKind action, bool hibernate)
+    private static void Execute(ActionKind action, bool hibernate)
     {
         var s = Store.LoadSettings();
         if (s.AutoSaveOffice)
