@@ -30,7 +30,7 @@ public static class Text
             RepeatKind.Once => $"{DayLabel(r.At, now)} {time}",
             RepeatKind.Daily => $"毎日 {time}",
             // Listed from Monday, the order of the day buttons.
-            RepeatKind.Weekly => "毎週 " + string.Join("・", r.Days.Distinct()
+            RepeatKind.Weekly => "毎週 " + string.Join("・", r.Days
                 .OrderBy(d => ((int)d + 6) % 7).Select(d => DayNames[(int)d].ToString())) + " " + time,
             _ => $"毎月 {(r.MonthDay == 0 ? "月末" : r.MonthDay + "日")} {time}",
         };
