@@ -274,9 +274,9 @@ public partial class MainWindow : Window
         {
             var where = new OpenFolderDialog { Title = "コピー先を選んでください（NAS・USBなど）" };
             if (where.ShowDialog(this) != true) return;
-            // The destination is rejected when its path starts with the source path, so a backup
-            // never copies into the folder it is copying.
-            if (where.FolderName.StartsWith(pick.FolderName, StringComparison.OrdinalIgnoreCase))
+            // The destination is rejected when it is the source folder or lies inside it, so a backup
+            // never copies into the folder it is copying; the separator keeps a sibling like "Docs2" apart from "Docs".
+            if ((where.FolderName.TrimEnd('\\') + '\\').StartsWith(pick.FolderName.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase))
             { MessageBox.Show(this, "コピー先は、バックアップするフォルダの外を選んでください。", "PCタイマー", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             other = where.FolderName;
         }
