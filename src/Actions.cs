@@ -37,7 +37,7 @@ public static partial class Actions
     }
 
     /// <summary>動いている予約のうち、いちばん先に来るもの。</summary>
-    public static (Reservation, DateTime)? NextReservation()
+    public static (Reservation Reservation, DateTime At)? NextReservation()
     {
         var now = DateTime.Now;
         return Store.LoadReservations()

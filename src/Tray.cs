@@ -11,7 +11,7 @@ public sealed class Tray : IDisposable
     private readonly ToolStripMenuItem nextItem;
     private readonly ToolStripMenuItem skipItem;
     private readonly ToolStripMenuItem autostartItem;
-    private readonly ToolStripMenuItem cancelItem;
+    private readonly ToolStripMenuItem reservationsItem;
     private readonly App app;
 
     public Tray(App app)
@@ -34,8 +34,8 @@ public sealed class Tray : IDisposable
         Add(menu, "30分後に電源を切る", () => app.ReserveOffAfter(30));
         menu.Items.Add(new ToolStripSeparator());
 
-        cancelItem = new ToolStripMenuItem("予約（チェックで動く）");
-        menu.Items.Add(cancelItem);
+        reservationsItem = new ToolStripMenuItem("予約（チェックで動く）");
+        menu.Items.Add(reservationsItem);
 
         // The returned item is kept so its check mark and text can be refreshed later.
         skipItem = Add(menu, "今日の予約をやめる", app.ToggleSkipToday);
@@ -79,9 +79,9 @@ public sealed class Tray : IDisposable
         var skippedToday = Store.LoadSettings().SkipDate?.Date == DateTime.Today;
         if (next is { } n)
         {
-            var label = $"次の予約：{Text.DayLabel(n.Item2, DateTime.Now)} {Text.Time(n.Item2)} に{Text.Verb(n.Item1.Action)}";
+            var label = $"次の予約：{Text.DayLabel(n.At, DateTime.Now)} {Text.Time(n.At)} に{Text.Verb(n.Reservation.Action)}";
             // The note is added only when the next run falls today and today is skipped.
-            if (skippedToday && n.Item2.Date == DateTime.Today) label += "（今日はお休み）";
+            if (skippedToday && n.At.Date == DateTime.Today) label += "（今日はお休み）";
             nextItem.Text = label;
         }
         else nextItem.Text = "予約はありません";
@@ -89,7 +89,7 @@ public sealed class Tray : IDisposable
         autostartItem.Checked = Autostart.IsEnabled;
 
         // Old items are cleared first so reservations never appear twice.
-        cancelItem.DropDownItems.Clear();
+        reservationsItem.DropDownItems.Clear();
         var now = DateTime.Now;
         var pcs = Store.LoadPcs();
         // Only reservations that still have a next run are listed, soonest first.
@@ -105,10 +105,10 @@ public sealed class Tray : IDisposable
             var enabled = r.Enabled;
             var item = new ToolStripMenuItem(Text.Describe(r, pcs, now)) { Checked = enabled };
             item.Click += (_, _) => app.SetReservationEnabled(id, !enabled);
-            cancelItem.DropDownItems.Add(item);
+            reservationsItem.DropDownItems.Add(item);
         }
         // With nothing listed, the submenu is disabled rather than opening empty.
-        cancelItem.Enabled = cancelItem.DropDownItems.Count > 0;
+        reservationsItem.Enabled = reservationsItem.DropDownItems.Count > 0;
         skipItem.Text = skippedToday ? "今日の予約をやめる（やめています）" : "今日の予約をやめる";
     }
 
