@@ -229,11 +229,11 @@ public partial class MainWindow : Window
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             // An empty Dest means the job only records git changes.
-            var dest = string.IsNullOrWhiteSpace(j.Dest) ? $"{j.Source}\n（git の記録だけ）" : $"{j.Source}\n→ {j.Dest}";
+            var label = string.IsNullOrWhiteSpace(j.Dest) ? $"{j.Source}\n（git の記録だけ）" : $"{j.Source}\n→ {j.Dest}";
             row.Children.Add(new Border
             {
                 Background = Freeze("#F7F7F7"), CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 6, 8, 6),
-                Child = new TextBlock { Text = dest, FontSize = 12, TextWrapping = TextWrapping.Wrap },
+                Child = new TextBlock { Text = label, FontSize = 12, TextWrapping = TextWrapping.Wrap },
             });
 
             var remove = new Button
